@@ -31,7 +31,7 @@ public class ExtractDialog : Dlg
     /// </summary>
     public string Password => pw.Text ?? "";
 
-    public ExtractDialog(string what, string defaultDest, bool hasSelection, bool multi)
+    public ExtractDialog(string what, string defaultDest, bool hasSelection, bool multi = false)
         : base(Lang.T("Chemin et options d'extraction"))
     {
         var head = new TextBlock

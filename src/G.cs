@@ -179,7 +179,7 @@ namespace ArchivePro
       return true;
     }
     // Form -> single archive or a full SFX installer; returns the produced path.
-    public static string Produce(OpCtx c, CreateOptions o, string outPath, System.Collections.Generic.IList<string> items, bool update)
+    public static string Produce(OpCtx c, CreateOptions o, string outPath, System.Collections.Generic.IList<string> items, bool update = false)
     {
       if (o.Sfx)
       {

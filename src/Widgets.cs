@@ -106,7 +106,9 @@ public class Dlg : Window
         bool result = false;
         resultSink = r => result = r;
         Closed += (_, _) => tcs.TrySetResult(result);
-        _ = ShowDialog(owner);
+        // Sans fenêtre parente (modes silencieux), le dialogue s'affiche seul, centré sur l'écran.
+        if (owner != null) _ = ShowDialog(owner);
+        else { WindowStartupLocation = WindowStartupLocation.CenterScreen; ShowInTaskbar = true; Show(); }
         return await tcs.Task;
     }
 
@@ -123,7 +125,7 @@ public class MsgDlg : Dlg
 {
     public int Choice = -1;
 
-    public MsgDlg(string text, string kind, string[] buttons) : base("ArchivePro")
+    public MsgDlg(string text, string kind, params string[] buttons) : base("ArchivePro")
     {
         // Message : pictogramme selon le genre à gauche, texte sur une seule colonne
         var msg = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 14, MaxWidth = 560 };
