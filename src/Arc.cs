@@ -299,7 +299,8 @@ public static class Arc
             if (managedZst)
             {
                 using var i = File.OpenRead(target);
-                using var z = new ZstdSharp.CompressionStream(File.Create(outPath), Math.Max(1, o.Level));
+                using var zo = File.Create(outPath);
+                using var z = new ZstdSharp.CompressionStream(zo, Math.Max(1, o.Level));
                 Copy(c, i, z, long.MaxValue, _ => { });
             }
         }
