@@ -10,7 +10,7 @@ namespace ArchivePro;
 // traduit par une table embarquée (« code.json » : texte français → traduction).
 public static class Lang
 {
-    public static readonly (string code, string label)[] Available = { ("fr", "Français") };
+    public static readonly (string code, string label)[] Available = { ("fr", "Français"), ("en", "English") };
 
     /// <summary>The saved choice: "system" or a language code.</summary>
     public static string Choice { get; private set; } = "system";

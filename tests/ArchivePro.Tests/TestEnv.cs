@@ -13,7 +13,8 @@ static class TestEnv
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-        Lang.Init();
+        // French whatever the machine's language: several tests assert French texts.
+        Lang.Choose("fr");
     }
 
     public static string NewDir()
