@@ -138,7 +138,7 @@ public static class Arc
     private static string Readable(string path, out string tmp)
     {
         tmp = null;
-        if (LA.NativeZstd || !IsZst(path)) return path;
+        if (!IsZst(path) || (LA.Available && LA.NativeZstd)) return path;
         tmp = Temp.NewDir();
         string outp = Path.Combine(tmp, Formats.IsSingleCompressed(path) ? "data" : "data.tar");
         using (var i = File.OpenRead(path))
@@ -277,7 +277,7 @@ public static class Arc
 
         long total = all.Where(f => !f.dir).Sum(f => new FileInfo(f.full).Length), done = 0;
         // Without libarchive's zstd, the tar is written first and compressed by ZstdSharp.
-        bool managedZst = o.Format == Fmt.TarZst && !LA.NativeZstd;
+        bool managedZst = o.Format == Fmt.TarZst && !(LA.Available && LA.NativeZstd);
         string tmp = managedZst ? Temp.NewDir() : null;
         string target = managedZst ? Path.Combine(tmp, "data.tar") : outPath;
         try

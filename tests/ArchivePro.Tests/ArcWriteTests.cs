@@ -109,6 +109,12 @@ public class ArcWriteTests
         Assert.Equal(2, Arc.Repair(new OpCtx(), a, null, outp));
         Assert.Equal(new[] { "f1.bin", "f2.bin" }, Paths(outp));
         Arc.Test(new OpCtx(), outp, null);
+
+        // A damaged central directory: the entries are read from their local headers.
+        string cd = Path.Combine(dir, "cd.zip");
+        bytes[BitConverter.ToInt32(bytes, bytes.Length - 22 + 16)] = 0;
+        File.WriteAllBytes(cd, bytes);
+        Assert.Equal(3, Arc.Repair(new OpCtx(), cd, null, Path.Combine(dir, "rebuilt.cd.zip")));
     }
 
     [Fact]
