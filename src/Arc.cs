@@ -360,8 +360,9 @@ public static class Arc
             {
                 src = Path.Combine(tmp, Path.GetFileName(path));
                 File.Copy(path, src);
-                long end = LastEocd(src);
-                if (end >= 0) using (var f = new FileStream(src, FileMode.Open)) f.SetLength(end);
+                using var f = new FileStream(src, FileMode.Open);
+                try { f.SetLength(ZipInfo.FindEocd(f, out _, out long start) + start); }
+                catch (InvalidDataException) { }
             }
             string d = Path.Combine(tmp, "d");
             Directory.CreateDirectory(d);
@@ -403,14 +404,5 @@ public static class Arc
     private static bool ReadsCentral(string path)
     {
         try { return ZipInfo.Read(path).Count > 0; } catch { return false; }
-    }
-
-    /// <summary>Offset of the last end-of-central-directory signature, or -1.</summary>
-    private static long LastEocd(string path)
-    {
-        var b = File.ReadAllBytes(path);
-        for (int i = b.Length - 22; i >= 0; i--)
-            if (b[i] == 0x50 && b[i + 1] == 0x4B && b[i + 2] == 5 && b[i + 3] == 6) return i;
-        return -1;
     }
 }

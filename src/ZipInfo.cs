@@ -27,7 +27,7 @@ public static class ZipInfo
         try { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); } catch { }
     }
 
-    private static int FindEocd(FileStream fs, out byte[] tail, out long tailStart)
+    internal static int FindEocd(FileStream fs, out byte[] tail, out long tailStart)
     {
         // The EOCD is 22 bytes plus a comment of at most 65535, so 65557 bytes from the end always
         // contain it; shorter files are read whole.
