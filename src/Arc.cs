@@ -96,6 +96,8 @@ public static class Arc
                     Copy(c, i, o, volumeBytes, _ => c.Progress = total > 0 ? i.Position / (double)total : -1);
                 } while (i.Position < i.Length);
             }
+            // Volumes left from an earlier, longer set would be joined after the new ones.
+            for (int k = written.Count + 1; File.Exists(path + "." + k.ToString("000")); k++) File.Delete(path + "." + k.ToString("000"));
             if (deleteSource) File.Delete(path);
         }
         catch { foreach (var v in written) try { File.Delete(v); } catch { } throw; }
@@ -117,12 +119,12 @@ public static class Arc
 
     // ---------------------------------------------------------------- lecture
 
-    /// <summary>"./a/b/" and "/a/b" both give "a/b".</summary>
+    /// <summary>"./a/b/" and "/a/b" both give "a/b"; "." (an ISO image's root) gives "".</summary>
     private static string Norm(string p)
     {
         p = p.Replace('\\', '/');
         while (p.StartsWith("./")) p = p[2..];
-        return p.Trim('/');
+        return p == "." ? "" : p.Trim('/');
     }
 
     private static bool IsZst(string path)
@@ -336,8 +338,10 @@ public static class Arc
             modify(d);
             var fmt = Formats.Detect(arc);
             string comment = fmt == Fmt.Zip ? SafeComment(arc) : "";
+            // A ZIP is encrypted as it was: entries encrypted without AES stay ZipCrypto.
+            int encryption = fmt == Fmt.Zip && ZipInfo.Read(arc).Any(e => e.Encrypted && e.Method != "AES") ? 2 : 0;
             string outp = Path.Combine(tmp, Path.GetFileName(arc));
-            Create(c, outp, new CreateOptions { Format = fmt, Password = encrypt ? pw : null }, TopItems(d));
+            Create(c, outp, new CreateOptions { Format = fmt, Password = encrypt ? pw : null, Encryption = encryption }, TopItems(d));
             if (comment.Length > 0) ZipInfo.WriteComment(outp, comment);
             File.Move(outp, arc, true);
         }

@@ -47,8 +47,9 @@ public static unsafe partial class LA
     private static Exception Fail(nint a, bool encrypted = false)
     {
         string m = Str(error_string(a)) ?? "libarchive";
-        // A missing or wrong passphrase, or any failure inside an encrypted entry, asks for the password.
-        return encrypted || m.Contains("passphrase", StringComparison.OrdinalIgnoreCase) ? new PasswordException() : new ArchiveException(m);
+        // A missing or wrong passphrase, or a failure inside an encrypted entry, asks for the password,
+        // unless libarchive does not support that encryption ("not supported"): no password helps then.
+        return m.Contains("passphrase", StringComparison.OrdinalIgnoreCase) || (encrypted && !m.Contains("support", StringComparison.OrdinalIgnoreCase)) ? new PasswordException() : new ArchiveException(m);
     }
 
     /// <summary>One archive opened for reading, entry after entry.</summary>

@@ -39,8 +39,8 @@ public static class Formats
     {
         var low = path.ToLowerInvariant();
         // Longer suffixes come first, so ".tar.gz" is removed whole rather than leaving ".tar";
-        // only the first match is stripped.
-        foreach (var e in new[] { ".tar.gz", ".tar.bz2", ".tar.xz", ".tar.zst", ".tgz", ".tbz2", ".tbz", ".txz", ".tzst", ".zip", ".7z", ".tar", ".rar", ".exe", ".sh", ".001" })
+        // only the first match is stripped; then any other extension an archive is read from.
+        foreach (var e in new[] { ".tar.gz", ".tar.bz2", ".tar.xz", ".tar.zst", ".tgz", ".tbz2", ".tbz", ".txz", ".tzst", ".zip", ".7z", ".tar", ".rar", ".exe", ".sh", ".001" }.Concat(ReadExts))
             if (low.EndsWith(e)) return path.Substring(0, path.Length - e.Length);
         return path;
     }

@@ -1042,7 +1042,10 @@ private async Task RunUpdate()
                                 if (info.Url == null) { await Ui.Info(this, Lang.T("ArchivePro {0} est sorti, mais pas encore pour ce système. Réessaie plus tard.", info.Version)); return; }
                 }
 
-                if (!await new UpdateDialog(info).ShowAsync(this)) return;
+                bool install = await new UpdateDialog(info).ShowAsync(this);
+                // The dialog's own checkbox may have changed the setting.
+                miAuto.IsChecked = Settings.GetBool("AutoUpdate", true);
+                if (!install) return;
 
                 var err = await Ui.RunOp(this, Lang.T("Mise à jour vers la version {0}", info.Version), c => Updater.Apply(c, info));
                 if (err is OperationCanceledException) return;

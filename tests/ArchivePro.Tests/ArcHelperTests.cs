@@ -21,6 +21,11 @@ public class ArcHelperTests
         string joined = Path.Combine(dir, "joined.bin");
         Arc.Join(new OpCtx(), f + ".001", joined);
         Assert.Equal(bytes, File.ReadAllBytes(joined));
+        // Split again into fewer volumes: the old .003 is no part of the new set.
+        Arc.Split(new OpCtx(), f, 150_000, false);
+        Assert.Equal(2, Arc.Volumes(f + ".001").Count);
+        Arc.Join(new OpCtx(), f + ".001", joined);
+        Assert.Equal(bytes, File.ReadAllBytes(joined));
         Assert.ThrowsAny<IOException>(() => Arc.Join(new OpCtx(), Path.Combine(dir, "none.001"), joined + "2"));
     }
 
@@ -38,6 +43,14 @@ public class ArcHelperTests
         string joined = Path.Combine(TestEnv.NewDir(), "v.zip");
         Arc.Join(new OpCtx(), a + ".001", joined);
         Assert.Contains(Arc.List(new OpCtx(), joined, null), e => e.Path == "src/r.bin" && e.Size == 300_000);
+    }
+
+    [Fact]
+    public void StripExtRemovesReadOnlyArchiveExtensions()
+    {
+        Assert.Equal("x", Formats.StripExt("x.iso"));
+        Assert.Equal("notes.txt", Formats.StripExt("notes.txt.gz"));
+        Assert.Equal("x", Formats.StripExt("x.tar.gz"));
     }
 
     [Fact]

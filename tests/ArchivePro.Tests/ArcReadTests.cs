@@ -94,6 +94,26 @@ public class ArcReadTests
     }
 
     [Fact]
+    public void UnsupportedEncryptionFailsOnceWithoutAskingForThePassword()
+    {
+        // Made by 7-Zip with the password "SECRET"; libarchive cannot decrypt 7Z data.
+        string a = Path.Combine(AppContext.BaseDirectory, "data", "secret.7z");
+        Assert.Contains(Arc.List(new OpCtx(), a, null), e => e.Path == "src/a.txt" && e.Encrypted);
+        Assert.IsType<ArchiveException>(Record.Exception(() => Arc.Test(new OpCtx(), a, "SECRET")));
+    }
+
+    [Fact]
+    public void IsoRootEntryIsNotListed()
+    {
+        // Made by genisoimage (plain ISO 9660 names) from "a.txt" and "sub/b.txt"; libarchive names
+        // the image's root ".".
+        string dir = TestEnv.NewDir(), iso = Path.Combine(dir, "image.iso");
+        using (var gz = new GZipStream(File.OpenRead(Path.Combine(AppContext.BaseDirectory, "data", "image.iso.gz")), CompressionMode.Decompress))
+        using (var o = File.Create(iso)) gz.CopyTo(o);
+        Assert.Equal(new[] { "A.TXT", "SUB", "SUB/B.TXT" }, Arc.List(new OpCtx(), iso, null).Select(e => e.Path).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
     public void TestPassesOnAGoodArchiveAndNamesTheDamagedEntry()
     {
         string dir = TestEnv.NewDir(), a = Zip(dir);

@@ -55,6 +55,17 @@ public class ArcWriteTests
         Assert.Equal("top", File.ReadAllText(Path.Combine(dir, "x", "src", "top.txt")));
     }
 
+    [Theory]
+    [InlineData(0, true)]
+    [InlineData(2, false)]
+    public void RepackKeepsTheZipEncryption(int encryption, bool aes)
+    {
+        string dir = TestEnv.NewDir(), src = ArcReadTests.Tree(dir), a = Path.Combine(dir, "k.zip");
+        Arc.Create(new OpCtx(), a, new CreateOptions { Password = "clé", Encryption = encryption }, new List<string> { src });
+        Arc.Repack(new OpCtx(), a, "clé", true, d => File.Delete(Path.Combine(d, "src", "top.txt")));
+        Assert.All(ZipInfo.Read(a).Where(e => !e.IsDir), e => Assert.Equal(aes, e.Method == "AES"));
+    }
+
     [Fact]
     public void ExcludesCommentAndAddingToAnExistingArchive()
     {
