@@ -97,7 +97,7 @@ public static class Arc
                 } while (i.Position < i.Length);
             }
             // Volumes left from an earlier, longer set would be joined after the new ones.
-            for (int k = written.Count + 1; File.Exists(path + "." + k.ToString("000")); k++) File.Delete(path + "." + k.ToString("000"));
+            foreach (var v in Volumes(path + ".001").Skip(written.Count)) File.Delete(v);
             if (deleteSource) File.Delete(path);
         }
         catch { foreach (var v in written) try { File.Delete(v); } catch { } throw; }
