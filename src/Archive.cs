@@ -150,7 +150,7 @@ public static unsafe partial class LA
     }
 
     private static readonly object initLock = new();
-    private static bool inited;
+    private static volatile bool inited;
     public static void Init()
     {
         // Fast path without the lock; a second check inside the lock keeps two threads from
@@ -159,20 +159,21 @@ public static unsafe partial class LA
         lock (initLock)
         {
             if (inited) return;
-            // Set before loading so a failed load is never retried; later callers just see lib ==
-            // 0 and loadError.
-            inited = true;
             // The locale must be set before libarchive converts any narrow name.
             if (!OperatingSystem.IsWindows()) UseUtf8Locale();
 
             foreach (var name in Candidates())
                 if (NativeLibrary.TryLoad(name, out lib)) { LibraryPath = name; break; }
             // No candidate loaded: record what was tried so MissingMessage can show it.
-            if (lib == 0) { loadError = Lang.T("Essayé : {0}", string.Join(", ", Candidates())); return; }
+            if (lib == 0) { loadError = Lang.T("Essayé : {0}", string.Join(", ", Candidates())); inited = true; return; }
             // A missing required export throws from Req; the library is then treated as absent
             // rather than half bound.
             try { Bind(); }
             catch (Exception e) { loadError = e.Message; lib = 0; }
+            // Set only once loading and binding are over, so the fast path never sees a library
+            // still being bound; a failed load is never retried, later callers just see lib == 0
+            // and loadError.
+            inited = true;
         }
     }
 

@@ -220,8 +220,9 @@ namespace ArchivePro
         foreach (string f in files)
         {
           // Folders keep their full name (trailing separator removed so GetFileName isn't empty);
-          // files lose their extension.
+          // files lose their extension, unless an earlier item already took that archive name.
           string nm = Directory.Exists(f) ? Path.GetFileName(f.TrimEnd(Path.DirectorySeparatorChar)) : Path.GetFileNameWithoutExtension(f);
+          if (jobs.Exists(j => string.Equals(j.Key, Path.Combine(dir, nm + ext), Platform.PathCmp))) nm = Path.GetFileName(f);
           jobs.Add(new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>(Path.Combine(dir, nm + ext), new System.Collections.Generic.List<string> { f }));
         }
       }

@@ -1533,10 +1533,8 @@ private void UpdateStatus()
                 // Unknown sizes (-1) count as 0 in the totals.
                 long total = shown.Where(i => !i.Dir).Sum(i => Math.Max(0L, i.Size));
                 string filt = (filter.Text ?? "").Trim();
-                // The row count minus one leaves out the ".." row. The fallback of 1 makes the
-                // count 0 when there are no items. In the computer view there is no ".." row, so
-                // the filtered count is one lower than the number of drives shown.
-                int n = ((grid.ItemsSource as IList)?.Count ?? 1) - 1;
+                // The rows shown, leaving out the ".." row; the computer view has none.
+                int n = (grid.ItemsSource as IEnumerable<Item>)?.Count(i => !i.Up) ?? 0;
 
                 stLeft.Text = sel.Count > 0
                                 ? Lang.T("{0} élément(s) sélectionné(s) · {1}", sel.Count, Arc.Size(sel.Sum(i => Math.Max(0L, i.Size))))
@@ -1636,9 +1634,10 @@ private async Task GoUp()
 
                 if (FsDir.Length == 0) return;
                 // The trailing separator is trimmed so that GetParent returns the real parent,
-                // except for a one-character path like "/". A null parent means the root was
-                // reached, and the computer view is shown.
-                var parent = Directory.GetParent(FsDir.Length > 1 ? FsDir.TrimEnd(S) : FsDir);
+                // except for a root like "/" or "C:\", which trimmed would name the drive's
+                // current folder. A null parent means the root was reached, and the computer view
+                // is shown.
+                var parent = Directory.GetParent(Path.GetPathRoot(FsDir) != FsDir ? FsDir.TrimEnd(S) : FsDir);
                 string child = FsDir;
                 if (parent == null) ShowFs(""); else ShowFs(parent.FullName, Path.GetFileName(child.TrimEnd(S)));
                 await Task.CompletedTask;
@@ -1967,7 +1966,11 @@ private async Task CmdExtract(int mode)
                                                 if (joined) real = Path.Combine(Temp.NewDir(), Path.GetFileName(a[..^4]));
 
                                                 string aJoin = a;
-                                                if (!await Ui.RunArc(this, Lang.T("Extraction de {0}", Path.GetFileName(a)), a, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, aJoin, real); Arc.Extract(c, real, target, null, 0, pw, ow, flat, noT); }))
+                                                bool done = await Ui.RunArc(this, Lang.T("Extraction de {0}", Path.GetFileName(a)), a, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, aJoin, real); Arc.Extract(c, real, target, null, 0, pw, ow, flat, noT); });
+                                                // The joined copy of a volume set is removed once
+                                                // the set is extracted.
+                                                if (joined) Temp.Delete(Path.GetDirectoryName(real));
+                                                if (!done)
                                                                 break;
                                                 // An archive is recycled only after its own
                                                 // extraction has succeeded.
@@ -1997,7 +2000,8 @@ private async Task CmdTest()
                                 // Each archive is tested in its own RunArc. Only the ones that
                                 // pass are listed, so a failing archive just drops out of the
                                 // summary.
-                                if (await Ui.RunArc(this, Lang.T("Test de {0}", Path.GetFileName(shown)), shown, (c,pw) => { if (joined) Arc.Join(c, shown, real); Arc.Test(c, real, pw); })) ok.Add(Path.GetFileName(shown));
+                                if (await Ui.RunArc(this, Lang.T("Test de {0}", Path.GetFileName(shown)), shown, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, shown, real); Arc.Test(c, real, pw); })) ok.Add(Path.GetFileName(shown));
+                                if (joined) Temp.Delete(Path.GetDirectoryName(real));
                 }
                 if (ok.Count > 0) await Ui.Info(this, Lang.T("Aucune erreur n'a été trouvée dans :\n\n{0}", string.Join("\n", ok)));
 }
@@ -2163,8 +2167,12 @@ private async Task CmdInfo()
                                                 return;
                                 }
                                 var shown = list[0]; List<Entry> l = null;
-                                if (!await Ui.RunArc(this, Lang.T("Lecture"), shown, (c, pw) => l = Arc.List(c, shown, pw))) return;
-                                await ShowInfo(shown, shown, l);
+                                // A volume set is listed from a joined copy, removed once shown.
+                                bool joined = shown.EndsWith(".001", StringComparison.OrdinalIgnoreCase);
+                                string real = joined ? Path.Combine(Temp.NewDir(), Path.GetFileName(shown[..^4])) : shown;
+                                bool read = await Ui.RunArc(this, Lang.T("Lecture"), shown, (c, pw) => { if (joined && !File.Exists(real)) Arc.Join(c, shown, real); l = Arc.List(c, real, pw); });
+                                if (read) await ShowInfo(shown, real, l);
+                                if (joined) Temp.Delete(Path.GetDirectoryName(real));
                                 return;
                 }
                 await ShowInfo(arcShown, arc, Entries);
@@ -2261,9 +2269,9 @@ private async Task CmdConvert()
                 bool joined = !InArchive && target.EndsWith(".001", StringComparison.OrdinalIgnoreCase);
                 if (joined) real = Path.Combine(Temp.NewDir(), Path.GetFileName(target[..^4]));
 
-                if (!await Ui.RunArc(this, Lang.T("Conversion"), target, (c,pw) =>
+                bool done = await Ui.RunArc(this, Lang.T("Conversion"), target, (c,pw) =>
                 {
-                                if (joined) Arc.Join(c, target, real);
+                                if (joined && !File.Exists(real)) Arc.Join(c, target, real);
                                 var tmp = Temp.NewDir();
                                 try
                                 {
@@ -2272,11 +2280,13 @@ private async Task CmdConvert()
                                                 outp = Ui.Produce(c, o, o.Path, Arc.TopItems(tmp));
                                 }
                                 finally { Temp.Delete(tmp); }
-                })) return;
+                });
+                if (joined) Temp.Delete(Path.GetDirectoryName(real));
+                if (!done) return;
 
                 // When inside the archive, the view leaves it first so that it is closed before
-                // the source is recycled.
-                if (o.DeleteAfter) { if (InArchive) ShowFs(FsDir); await Ui.Recycle(this, new[] { target }); }
+                // the source is recycled; every volume of a set is recycled.
+                if (o.DeleteAfter) { if (InArchive) ShowFs(FsDir); await Ui.Recycle(this, target.EndsWith(".001", StringComparison.OrdinalIgnoreCase) ? Arc.Volumes(target) : new List<string> { target }); }
                 await Ui.Info(this, Lang.T("Conversion terminée :\n{0}", outp));
                 if (!InArchive) ShowFs(FsDir, Path.GetFileName(outp));
 }
@@ -2317,9 +2327,9 @@ private async Task CmdSfx()
                 bool joined = !InArchive && target.EndsWith(".001", StringComparison.OrdinalIgnoreCase);
                 if (joined) real = Path.Combine(Temp.NewDir(), Path.GetFileName(target[..^4]));
 
-                if (!await Ui.RunArc(this, Lang.T("Création du SFX"), target, (c,pw) =>
+                bool done = await Ui.RunArc(this, Lang.T("Création du SFX"), target, (c,pw) =>
                 {
-                                if (joined) Arc.Join(c, target, real);
+                                if (joined && !File.Exists(real)) Arc.Join(c, target, real);
                                 var tmp = Temp.NewDir();
                                 try
                                 {
@@ -2331,7 +2341,9 @@ private async Task CmdSfx()
                                                 Sfx.Build(c, outPath, unix, 6, new List<string>(), Arc.TopItems(d));
                                 }
                                 finally { Temp.Delete(tmp); }
-                })) return;
+                });
+                if (joined) Temp.Delete(Path.GetDirectoryName(real));
+                if (!done) return;
 
                 await Ui.Info(this, Lang.T("Archive auto-extractible créée :\n{0}", outPath));
                 if (!InArchive) ShowFs(FsDir, Path.GetFileName(outPath));
@@ -2352,7 +2364,9 @@ private async Task CmdRepair()
                 bool joined = !InArchive && target.EndsWith(".001", StringComparison.OrdinalIgnoreCase);
                 if (joined) real = Path.Combine(Temp.NewDir(), baseName);
 
-                if (!await Ui.RunArc(this, Lang.T("Réparation"), target, (c,pw) => { if (joined) Arc.Join(c, target, real); found = Arc.Repair(c, real, pw, outp); })) return;
+                bool done = await Ui.RunArc(this, Lang.T("Réparation"), target, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, target, real); found = Arc.Repair(c, real, pw, outp); });
+                if (joined) Temp.Delete(Path.GetDirectoryName(real));
+                if (!done) return;
                 await Ui.Info(this, Lang.T("{0} fichier(s) récupéré(s).\nArchive reconstruite :\n{1}", found, outp));
                 if (!InArchive) ShowFs(FsDir, Path.GetFileName(outp));
 }

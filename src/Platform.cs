@@ -61,7 +61,7 @@ public static class Platform
     {
         var psi = new ProcessStartInfo(file) { UseShellExecute = false };
         foreach (string a in args) psi.ArgumentList.Add(a);
-        Process.Start(psi);
+        Process.Start(psi)?.Dispose();
     }
 
     public static void OpenFolder(string dir)
@@ -79,7 +79,7 @@ public static class Platform
     {
         // Shell execute lets Windows choose the associated program; Run would try to start the
         // document itself.
-        if (Win) { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); return; }
+        if (Win) { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose(); return; }
         if (Mac) Run("/usr/bin/open", path);
         else Run("xdg-open", path);
     }
@@ -156,10 +156,10 @@ public static class Platform
                 RedirectStandardOutput = true, CreateNoWindow = true };
             foreach (string a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi)!;
-            // Both streams are drained before waiting so a chatty child cannot block on a full
-            // pipe; stdout is read to the end first.
-            p.StandardOutput.ReadToEnd();
-            p.StandardError.ReadToEnd();
+            // Both streams are drained in the background so a chatty child cannot block on a full
+            // pipe, and the wait keeps its 30-second limit.
+            _ = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             p.WaitForExit(30_000);
             return p.HasExited ? p.ExitCode : -1;
         }
@@ -186,8 +186,9 @@ public static class Platform
             "[Trash Info]\nPath=" + Uri.EscapeDataString(path).Replace("%2F", "/") +
             "\nDeletionDate=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\n");
         string dest = Path.Combine(files, stored);
-        if (Directory.Exists(path)) Directory.Move(path, dest);
-        else File.Move(path, dest);
+        // A failed move (a folder on another device) takes its .trashinfo back out of Trash.
+        try { if (Directory.Exists(path)) Directory.Move(path, dest); else File.Move(path, dest); }
+        catch { File.Delete(Path.Combine(info, stored + ".trashinfo")); throw; }
     }
 
     public static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

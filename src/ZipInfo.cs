@@ -127,6 +127,7 @@ public static class ZipInfo
             int elen = BitConverter.ToUInt16(m, (int)pos + 30);
             int cmlen = BitConverter.ToUInt16(m, (int)pos + 32);
             uint attr = BitConverter.ToUInt32(m, (int)pos + 38);
+            if (pos + 46 + nlen + elen > count) break;
             // Bit 11 of the flags marks a UTF-8 name; otherwise the OEM code page chosen above is
             // used.
             string name = ((flags & 0x800) != 0 ? Encoding.UTF8 : enc).GetString(m, (int)pos + 46, nlen);
