@@ -35,10 +35,10 @@ public class AddDialog : Dlg
     public AddDialog(List<string> files, bool convert)
         : base(convert ? Lang.T("Convertir l'archive") : Lang.T("Nom et paramètres de l'archive"))
     {
-        char sep2 = Path.DirectorySeparatorChar;
+        char dirSep = Path.DirectorySeparatorChar;
         // Trailing separators are trimmed so a folder path like "docs/" still yields a file name;
         // with no input the suggestion falls back to "archive".
-        string first = files.Count > 0 ? files[0].TrimEnd(sep2) : "archive";
+        string first = files.Count > 0 ? files[0].TrimEnd(dirSep) : "archive";
         string suggested;
         // Converting keeps the source archive's name minus its extension, so only the extension
         // changes later in Sync.
@@ -53,7 +53,7 @@ public class AddDialog : Dlg
             // With several items the archive is named after their parent folder, unless that
             // parent is a drive root like "C:", which gives an empty name or one ending in a
             // colon.
-            string pName = Path.GetFileName(parent.TrimEnd(sep2));
+            string pName = Path.GetFileName(parent.TrimEnd(dirSep));
             suggested = Path.Combine(parent, pName.Length > 0 && !pName.EndsWith(":") ? pName : "archive");
         }
 
@@ -198,7 +198,7 @@ public class AddDialog : Dlg
         return (long)(v * mul);
     }
 
-    protected override bool Validate2()
+    protected override bool Validate()
     {
         string p = (name.Text ?? "").Trim();
         if (p.Length == 0) { Ui.Error(this, Lang.T("Indique le nom de l'archive.")); return false; }

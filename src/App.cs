@@ -109,7 +109,7 @@ public class App : Application
                 Skin.Init();
                 Dispatcher.UIThread.Post(async () =>
                 {
-                    var six = new System.Collections.Generic.List<string>
+                    var files = new System.Collections.Generic.List<string>
                         { Path.Combine(outDir, "a.txt"), Path.Combine(outDir, "b.txt") };
                     var ui = new UpdateInfo
                     {
@@ -120,8 +120,8 @@ public class App : Application
                     ctx.Log("a Dossier/fichier.txt");
                     var dlgs = new (string nom, Window w)[]
                     {
-                        ("ajouter",     new AddDialog(six, false)),
-                        ("convertir",   new AddDialog(six, true)),
+                        ("ajouter",     new AddDialog(files, false)),
+                        ("convertir",   new AddDialog(files, true)),
                         ("extraire",    new ExtractDialog("exemple.zip", Path.Combine(outDir, "exemple"), true, false)),
                         ("motdepasse",  new PasswordDialog("exemple.zip", true)),
                         ("message",     new MsgDlg(Lang.T("L'archive « {0} » existe déjà.", "exemple.zip"),

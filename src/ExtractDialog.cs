@@ -91,7 +91,7 @@ public class ExtractDialog : Dlg
     /// <summary>
     /// Only an empty destination is refused; whether the folder exists is not checked here.
     /// </summary>
-    protected override bool Validate2()
+    protected override bool Validate()
     {
         if (Dest.Length == 0) { Ui.Error(this, Lang.T("Indique le dossier de destination.")); return false; }
         return true;

@@ -17,9 +17,9 @@ public class Item {
     public bool Dir, Up, Drive;
     public long Size = -1, Packed = -1;
     public DateTime Time;
-    public Entry? E;
+    public Entry? Entry;
     /// <summary>Nom affiché : l'étoile (avec espace) signale un fichier chiffré dans l'archive</summary>
-    public string DisplayName => Name + ((E != null && E.Encrypted) ? " *" : "");
+    public string DisplayName => Name + ((Entry != null && Entry.Encrypted) ? " *" : "");
     public IImage? Icon { get; set; }
     /// <summary>
     /// Size stays -1 when unknown; the parent row and drive rows show no size.
@@ -27,7 +27,7 @@ public class Item {
     public string SizeText => Up ? "" : (Drive ? "" : Arc.Size(Size));
     public string PackedText => Up ? "" : Arc.Size(Packed);
     public string TimeText => Time > DateTime.MinValue && !Up ? Time.ToString("yyyy-MM-dd HH:mm") : "";
-    public string Crc => E != null && E.HasCrc ? E.Crc.ToString("X8") : "";
+    public string Crc => Entry != null && Entry.HasCrc ? Entry.Crc.ToString("X8") : "";
     public string Type { get; set; } = "";
     /// <summary>
     /// The size suffix is left out for folders, drives and a negative (unknown) size.

@@ -1453,7 +1453,7 @@ public void ShowArchiveDir(string dir, string select = null)
                                                 // the date shown for the folder.
                                                 if (k < 0 && e.Time > it.Time) it.Time = e.Time;
                                 }
-                                else files.Add(new Item { Name = rest, Full = e.Path, Size = e.Size, Packed = e.Packed, Time = e.Time, E = e });
+                                else files.Add(new Item { Name = rest, Full = e.Path, Size = e.Size, Packed = e.Packed, Time = e.Time, Entry = e });
                 }
 
                 var items = new List<Item> { new Item { Name = "..", Up = true, Dir = true } };
@@ -1503,10 +1503,10 @@ private void Render(string select)
 
                 var shown = filtered.ToList();
                 // Rows marked Up are taken out before sorting and put back in front.
-                var sorted = shown.Where(i => i.Up).ToList();
+                var up = shown.Where(i => i.Up).ToList();
                 var rest = shown.Where(i => !i.Up).ToList();
                 rest.Sort(Compare);
-                shown = sorted.Concat(rest).ToList();
+                shown = up.Concat(rest).ToList();
 
                 for (int i = 0; i < grid.Columns.Count; i++)
                                 grid.Columns[i].Header = ColNames[i] + (i == sortCol ? (sortAsc ? "  ▲" : "  ▼") : "");

@@ -173,8 +173,8 @@ namespace ArchivePro
     public static async System.Threading.Tasks.Task<bool> Recycle(Window owner, System.Collections.Generic.IEnumerable<string> paths)
     {
       // Stops at the first failure; items before it stay recycled.
-      foreach (string p2 in paths)
-        try { Platform.Recycle(p2); }
+      foreach (string path in paths)
+        try { Platform.Recycle(path); }
         catch (Exception x) { await Error(owner, x.Message); return false; }
       return true;
     }

@@ -215,12 +215,12 @@ public static class Updater
     {
         var x = Path.Combine(tmp, "x");
         System.IO.Compression.ZipFile.ExtractToDirectory(zip, x);
-        var new1 = Directory.GetFiles(x, "ArchivePro.exe", SearchOption.AllDirectories).FirstOrDefault()
+        var newExe = Directory.GetFiles(x, "ArchivePro.exe", SearchOption.AllDirectories).FirstOrDefault()
             ?? throw new Exception(Lang.T("{0} est introuvable dans la mise à jour.", "ArchivePro.exe"));
         var old = exe + ".old";
         if (File.Exists(old)) File.Delete(old);           // reste d'une mise à jour précédente
         File.Move(exe, old);                              // renommer OK alors qu'on est en marche
-        try { File.Copy(new1, exe); }
+        try { File.Copy(newExe, exe); }
         catch { File.Move(old, exe); throw; }             // remettre l'ancienne en place si échec
     }
 
@@ -242,11 +242,11 @@ public static class Updater
         try
         {
             ExtractTarGz(pkg, stage);
-            var new1 = Directory.GetDirectories(stage, "*.app", SearchOption.AllDirectories).FirstOrDefault()
+            var newApp = Directory.GetDirectories(stage, "*.app", SearchOption.AllDirectories).FirstOrDefault()
                 ?? throw new Exception(Lang.T("{0} est introuvable dans la mise à jour.", "ArchivePro.app"));
             var old = Path.Combine(parent, ".ArchivePro-ancien-" + DateTime.Now.Ticks);
             Directory.Move(app, old);                     // renommage sur le même volume
-            try { Directory.Move(new1, app); }            // nouvelle version en place
+            try { Directory.Move(newApp, app); }          // nouvelle version en place
             catch { Directory.Move(old, app); throw; }    // remettre l'ancienne si échec
         }
         finally { try { if (Directory.Exists(stage)) Directory.Delete(stage, true); } catch { } }
@@ -259,9 +259,9 @@ public static class Updater
         var x = Path.Combine(tmp, "x");
         ExtractTarGz(pkg, x);
         // Le paquet a la même structure dossier/fichier que l'installation
-        var new1 = Directory.GetFiles(x, "ArchivePro", SearchOption.AllDirectories).FirstOrDefault()
+        var newExe = Directory.GetFiles(x, "ArchivePro", SearchOption.AllDirectories).FirstOrDefault()
             ?? throw new Exception(Lang.T("{0} est introuvable dans la mise à jour.", "ArchivePro"));
-        var root = Path.GetDirectoryName(new1)!;
+        var root = Path.GetDirectoryName(newExe)!;
         foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
         {
             var rel = Path.GetRelativePath(root, f);

@@ -76,7 +76,7 @@ public class Dlg : Window
         OkBtn = new Button { Content = ok, IsDefault = true, MinWidth = 90,
             HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center };
         OkBtn.Classes.Add("accent");
-        OkBtn.Click += (_, _) => { if (Validate2()) Close(true); };
+        OkBtn.Click += (_, _) => { if (Validate()) Close(true); };
         box.Children.Add(OkBtn);
         if (cancel != null)
         {
@@ -89,7 +89,7 @@ public class Dlg : Window
         Grid.SetRow(box, row); Grid.SetColumnSpan(box, 3); G.Children.Add(box); row++;
     }
     // Validation avant fermeture par OK : une classe dérivée renvoie false pour garder le dialogue ouvert.
-    protected virtual bool Validate2() => true;
+    protected virtual bool Validate() => true;
 
     protected static TextBox Box(double w) => new() { Width = w };
     protected static Button Btn(string t, EventHandler<Avalonia.Interactivity.RoutedEventArgs> h)
