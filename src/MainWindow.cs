@@ -204,28 +204,28 @@ public MainWindow()
 
                 // ---- Barre d'outils ----
                 var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-                tools.Children.Add(Tool("M12,5 V19 M5,12 H19", Lang.T("Ajouter"), Rgb(22, 163, 74), Lang.T("Créer une archive ou ajouter des fichiers (Alt+A)"), () => _ = CmdAdd()));
-                tools.Children.Add(Tool("M3,7 H9 L11,9 H21 V19 H3 Z M12,12 V17 M10,15 L12,17 L14,15", Lang.T("Extraire"), Rgb(234, 138, 12), Lang.T("Extraire vers un dossier (Alt+E)"), () => _ = CmdExtract(0)));
-                tools.Children.Add(Tool("M5,12.5 L9.5,17 L19,7.5", Lang.T("Tester"), Rgb(13, 148, 136), Lang.T("Vérifier l'intégrité de l'archive (Alt+T)"), () => _ = CmdTest()));
-                tools.Children.Add(Tool("M2,12 C4.5,7.5 8,5 12,5 C16,5 19.5,7.5 22,12 C19.5,16.5 16,19 12,19 C8,19 4.5,16.5 2,12 Z M9,12 A3,3 0 1 0 15,12 A3,3 0 1 0 9,12 Z", Lang.T("Afficher"), Rgb(37, 99, 235), Lang.T("Ouvrir le fichier sélectionné (Alt+V)"), () => _ = CmdView()));
-                tools.Children.Add(Tool("M6,6 L18,18 M18,6 L6,18", Lang.T("Supprimer"), Rgb(220, 38, 38), Lang.T("Supprimer la sélection (Suppr)"), () => _ = CmdDelete()));
+                tools.Children.Add(Tool(Skin.Glyphs.Add, Lang.T("Ajouter"), Rgb(22, 163, 74), Lang.T("Créer une archive ou ajouter des fichiers (Alt+A)"), () => _ = CmdAdd()));
+                tools.Children.Add(Tool(Skin.Glyphs.Extract, Lang.T("Extraire"), Rgb(234, 138, 12), Lang.T("Extraire vers un dossier (Alt+E)"), () => _ = CmdExtract(0)));
+                tools.Children.Add(Tool(Skin.Glyphs.Check, Lang.T("Tester"), Rgb(13, 148, 136), Lang.T("Vérifier l'intégrité de l'archive (Alt+T)"), () => _ = CmdTest()));
+                tools.Children.Add(Tool(Skin.Glyphs.Eye, Lang.T("Afficher"), Rgb(37, 99, 235), Lang.T("Ouvrir le fichier sélectionné (Alt+V)"), () => _ = CmdView()));
+                tools.Children.Add(Tool(Skin.Glyphs.Delete, Lang.T("Supprimer"), Rgb(220, 38, 38), Lang.T("Supprimer la sélection (Suppr)"), () => _ = CmdDelete()));
                 tools.Children.Add(Skin.Dyn(new Border { Width = 1, Margin = new Thickness(6, 10) }, Border.BackgroundProperty, "ApLine"));
-                tools.Children.Add(Tool("M4,11 A7,7 0 1 0 18,11 A7,7 0 1 0 4,11 Z M16,16 L21,21", Lang.T("Rechercher"), Rgb(79, 70, 229), Lang.T("Rechercher des fichiers (F3)"), () => new FindWindow(this).Show(this)));
-                tools.Children.Add(Tool("M3,12 A9,9 0 1 0 21,12 A9,9 0 1 0 3,12 Z M12,11 V17 M12,7.5 V8", Lang.T("Infos"), Rgb(2, 132, 199), Lang.T("Informations sur l'archive (Alt+I)"), () => _ = CmdInfo()));
-                tools.Children.Add(Tool("M14.7,6.3 A4,4 0 0 0 9.3,11.7 L3,18 L6,21 L12.3,14.7 A4,4 0 0 0 17.7,9.3 L15.2,11.8 L12.8,11.2 L12.2,8.8 Z", Lang.T("Réparer"), Rgb(100, 116, 139), Lang.T("Réparer une archive endommagée (Alt+R)"), () => _ = CmdRepair()));
-                tools.Children.Add(Tool("M4,5 H20 V16 H9 L4,20 Z", Lang.T("Commentaire"), Rgb(147, 51, 234), Lang.T("Commentaire de l'archive ZIP (Alt+M)"), () => _ = CmdComment()));
-                tools.Children.Add(Tool("M4,4 H20 V16 H4 Z M8,20 H16 M12,16 V20 M9,10 L11,12 L15,8", "SFX", Rgb(71, 85, 105), Lang.T("Créer une archive auto-extractible (Alt+X)"), () => _ = CmdSfx()));
-                tools.Children.Add(Tool("M4,12 A8,8 0 0 1 18,6.7 L20,9 M20,4 V9 H15 M20,12 A8,8 0 0 1 6,17.3 L4,15 M4,20 V15 H9", Lang.T("Convertir"), Rgb(8, 145, 178), Lang.T("Convertir vers un autre format (Alt+Q)"), () => _ = CmdConvert()));
+                tools.Children.Add(Tool(Skin.Glyphs.Search, Lang.T("Rechercher"), Rgb(79, 70, 229), Lang.T("Rechercher des fichiers (F3)"), () => new FindWindow(this).Show(this)));
+                tools.Children.Add(Tool(Skin.Glyphs.Info, Lang.T("Infos"), Rgb(2, 132, 199), Lang.T("Informations sur l'archive (Alt+I)"), () => _ = CmdInfo()));
+                tools.Children.Add(Tool(Skin.Glyphs.Wrench, Lang.T("Réparer"), Rgb(100, 116, 139), Lang.T("Réparer une archive endommagée (Alt+R)"), () => _ = CmdRepair()));
+                tools.Children.Add(Tool(Skin.Glyphs.Comment, Lang.T("Commentaire"), Rgb(147, 51, 234), Lang.T("Commentaire de l'archive ZIP (Alt+M)"), () => _ = CmdComment()));
+                tools.Children.Add(Tool(Skin.Glyphs.Sfx, "SFX", Rgb(71, 85, 105), Lang.T("Créer une archive auto-extractible (Alt+X)"), () => _ = CmdSfx()));
+                tools.Children.Add(Tool(Skin.Glyphs.Convert, Lang.T("Convertir"), Rgb(8, 145, 178), Lang.T("Convertir vers un autre format (Alt+Q)"), () => _ = CmdConvert()));
 
                 var rightTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-                var btnView = Tool("M4,4 H11 V11 H4 Z M13,4 H20 V11 H13 Z M4,13 H11 V20 H4 Z M13,13 H20 V20 H13 Z", Lang.T("Affichage"), Rgb(51, 65, 85), Lang.T("Mode d'affichage de la liste"), null);
+                var btnView = Tool(Skin.Glyphs.Grid, Lang.T("Affichage"), Rgb(51, 65, 85), Lang.T("Mode d'affichage de la liste"), null);
                 var viewFlyout = new MenuFlyout();
                 viewFlyout.Items.Add(FlyItem(Lang.T("Détails"), () => SetView("details")));
                 viewFlyout.Items.Add(FlyItem(Lang.T("Mosaïques"), () => SetView("tiles")));
                 viewFlyout.Items.Add(FlyItem(Lang.T("Grandes icônes"), () => SetView("icons")));
                 btnView.Flyout = viewFlyout;
-                btnTheme = Tool("M20,14.5 A8,8 0 1 1 9.5,4 A6.5,6.5 0 0 0 20,14.5 Z", Lang.T("Sombre"), Rgb(51, 65, 85), Lang.T("Basculer entre le thème clair et le thème sombre"), () => Skin.SetMode(Skin.Dark ? "light" : "dark"));
-                btnUpdate = Tool("M12,3 V15 M7,10 L12,15 L17,10 M4,19 H20", Lang.T("Mise à jour"), Rgb(79, 70, 229), Lang.T("Rechercher une nouvelle version d'ArchivePro"), () => _ = CmdUpdate());
+                btnTheme = Tool(Skin.Glyphs.Moon, Lang.T("Sombre"), Rgb(51, 65, 85), Lang.T("Basculer entre le thème clair et le thème sombre"), () => Skin.SetMode(Skin.Dark ? "light" : "dark"));
+                btnUpdate = Tool(Skin.Glyphs.Download, Lang.T("Mise à jour"), Rgb(79, 70, 229), Lang.T("Rechercher une nouvelle version d'ArchivePro"), () => _ = CmdUpdate());
                 // These casts depend on Tool laying out its content as a StackPanel with the image
                 // first and the label second.
                 themeImg = (Image)((StackPanel)btnTheme.Content).Children[0];
@@ -243,10 +243,10 @@ public MainWindow()
                 var toolbar = Skin.Dyn(new Border { Child = toolDock, BorderThickness = new Thickness(0, 0, 0, 1) }, Border.BorderBrushProperty, "ApLine");
 
                 // ---- Navigation et adresse ----
-                btnBack = NavButton("M15,5 L8,12 L15,19", Lang.T("Précédent (Alt+Gauche)"), () => _ = GoHistory(true));
-                btnFwd = NavButton("M9,5 L16,12 L9,19", Lang.T("Suivant (Alt+Droite)"), () => _ = GoHistory(false));
-                btnUp = NavButton("M12,19 V5 M6,11 L12,5 L18,11", Lang.T("Dossier parent (Retour arrière)"), () => _ = GoUp());
-                var btnRefresh = NavButton("M20,11 A8,8 0 1 0 17.7,17 M20,4 V11 H13", Lang.T("Actualiser (F5)"), () => _ = Reload());
+                btnBack = NavButton(Skin.Glyphs.Back, Lang.T("Précédent (Alt+Gauche)"), () => _ = GoHistory(true));
+                btnFwd = NavButton(Skin.Glyphs.Forward, Lang.T("Suivant (Alt+Droite)"), () => _ = GoHistory(false));
+                btnUp = NavButton(Skin.Glyphs.Up, Lang.T("Dossier parent (Retour arrière)"), () => _ = GoUp());
+                var btnRefresh = NavButton(Skin.Glyphs.Refresh, Lang.T("Actualiser (F5)"), () => _ = Reload());
 
                 crumbs = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0) };
                 addr = new TextBox { IsVisible = false, BorderThickness = new Thickness(0), VerticalContentAlignment = VerticalAlignment.Center, Background = Brushes.Transparent, Padding = new Thickness(8, 4) };
@@ -830,8 +830,8 @@ private void OnThemeChanged()
 private void SyncThemeUi()
 {
                 themeImg.Source = Skin.Tile(Skin.Dark
-                                ? "M8,12 A4,4 0 1 0 16,12 A4,4 0 1 0 8,12 Z M12,2 V4 M12,20 V22 M4.9,4.9 L6.3,6.3 M17.7,17.7 L19.1,19.1 M2,12 H4 M20,12 H22 M4.9,19.1 L6.3,17.7 M17.7,6.3 L19.1,4.9"
-                                : "M20,14.5 A8,8 0 1 1 9.5,4 A6.5,6.5 0 0 0 20,14.5 Z", Rgb(51, 65, 85), false);
+                                ? Skin.Glyphs.Sun
+                                : Skin.Glyphs.Moon, Rgb(51, 65, 85), false);
                 themeText.Text = Skin.Dark ? Lang.T("Clair") : Lang.T("Sombre");
                 miThSys.IsChecked = Skin.Mode == "system";
                 miThLight.IsChecked = Skin.Mode == "light";
@@ -970,7 +970,7 @@ private void ShowUpdateAvailable(UpdateInfo info)
                 pendingUpdate = info;
                 btnUpdate.ClearValue(Button.BackgroundProperty);
                 btnUpdate.Classes.Set("accent", true);
-                updateImg.Source = Skin.Tile("M12,3 V15 M7,10 L12,15 L17,10 M4,19 H20", Rgb(22, 163, 74), true);
+                updateImg.Source = Skin.Tile(Skin.Glyphs.Download, Rgb(22, 163, 74), true);
                 updateText.Text = Lang.T("Mise à jour disponible ({0})", info.Version);
                 updateText.FontWeight = FontWeight.Bold;
                 ToolTip.SetTip(btnUpdate, Lang.T("ArchivePro {0} est disponible : clique pour l'installer", info.Version));

@@ -192,7 +192,7 @@ namespace ArchivePro
             p.Dyn(Avalonia.Controls.Shapes.Shape.StrokeProperty, colorKey);
             return p;
         }
-        public static class G
+        public static class Glyphs
         {
             public const string Add = "M12,5 V19 M5,12 H19";
             public const string Extract = "M3,7 H9 L11,9 H21 V19 H3 Z M12,12 V17 M10,15 L12,17 L14,15";
