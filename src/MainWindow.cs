@@ -57,7 +57,7 @@ private bool dragging;
 private readonly string[] ColNames = { Lang.T("Nom"), Lang.T("Taille"), Lang.T("Compressé"), Lang.T("Type"), Lang.T("Modifié"), "CRC32" };
 private readonly string[] ColSamples = { null, "1023 " + Lang.MB, "1023 " + Lang.MB, Lang.T("Dossier parent"), "8888-88-88 88:88", "FFFFFFFF" };
 private readonly CancellationTokenSource autoStop = new CancellationTokenSource();
-private static readonly char S = Path.DirectorySeparatorChar;
+private static readonly char DirSep = Path.DirectorySeparatorChar;
 
 private readonly DataGrid     grid;
 private readonly ListBox      tiles;
@@ -111,51 +111,51 @@ public MainWindow()
                 menuBar = new Menu { Padding = new Thickness(6, 2) };
 
                 var fileMenu = Top(menuBar, Lang.T("_Fichier"));
-                Add(fileMenu, Lang.T("Ouvrir une archive..."), G(Key.O, Mod), () => _ = CmdOpen());
-                Add(fileMenu, Lang.T("Nouvelle archive à partir de la sélection..."), G(Key.N, Mod), () => _ = CmdAdd());
+                Add(fileMenu, Lang.T("Ouvrir une archive..."), Gesture(Key.O, Mod), () => _ = CmdOpen());
+                Add(fileMenu, Lang.T("Nouvelle archive à partir de la sélection..."), Gesture(Key.N, Mod), () => _ = CmdAdd());
                 Sep(fileMenu);
                 // No window shortcut is bound for this gesture, so text boxes keep their own
                 // Ctrl+A. ListKey handles it in the lists.
-                Add(fileMenu, Lang.T("Sélectionner tout"), G(Key.A, Mod), () => SelectAll(true), false);
+                Add(fileMenu, Lang.T("Sélectionner tout"), Gesture(Key.A, Mod), () => SelectAll(true), false);
                 Add(fileMenu, Lang.T("Inverser la sélection"), null, () => SelectAll(false));
-                Add(fileMenu, Lang.T("Sélectionner un groupe..."), G(Key.G, Mod), () => _ = SelectGroup());
+                Add(fileMenu, Lang.T("Sélectionner un groupe..."), Gesture(Key.G, Mod), () => _ = SelectGroup());
                 Sep(fileMenu);
                 Add(fileMenu, Platform.Win ? Lang.T("Ouvrir le dossier dans l'Explorateur") : Platform.Mac ? Lang.T("Ouvrir le dossier dans le Finder") : Lang.T("Ouvrir le dossier dans le gestionnaire de fichiers"), null,
                                 () => Platform.OpenFolder(InArchive ? Path.GetDirectoryName(arcShown) : FsDir.Length > 0 ? FsDir : Platform.Home));
-                Add(fileMenu, Lang.T("Copier le chemin"), G(Key.C, Mod | KeyModifiers.Shift), () => Ui.SetClipboard(this, CurrentPathText()));
+                Add(fileMenu, Lang.T("Copier le chemin"), Gesture(Key.C, Mod | KeyModifiers.Shift), () => Ui.SetClipboard(this, CurrentPathText()));
                 Sep(fileMenu);
                 // The window shortcut is bound everywhere except Windows. On Windows the gesture
                 // is shown in the menu but not bound here.
-                Add(fileMenu, Lang.T("Quitter"), OperatingSystem.IsMacOS() ? G(Key.Q, KeyModifiers.Meta) : G(Key.F4, KeyModifiers.Alt), Close, !OperatingSystem.IsWindows());
+                Add(fileMenu, Lang.T("Quitter"), OperatingSystem.IsMacOS() ? Gesture(Key.Q, KeyModifiers.Meta) : Gesture(Key.F4, KeyModifiers.Alt), Close, !OperatingSystem.IsWindows());
 
                 var cmdMenu = Top(menuBar, Lang.T("_Commandes"));
-                Add(cmdMenu, Lang.T("Ajouter des fichiers à l'archive..."), G(Key.A, KeyModifiers.Alt), () => _ = CmdAdd());
+                Add(cmdMenu, Lang.T("Ajouter des fichiers à l'archive..."), Gesture(Key.A, KeyModifiers.Alt), () => _ = CmdAdd());
                 Add(cmdMenu, Lang.T("Ajouter un dossier..."), null, () => _ = CmdAddFolder());
-                Add(cmdMenu, Lang.T("Extraire vers le dossier spécifié..."), G(Key.E, KeyModifiers.Alt), () => _ = CmdExtract(0));
+                Add(cmdMenu, Lang.T("Extraire vers le dossier spécifié..."), Gesture(Key.E, KeyModifiers.Alt), () => _ = CmdExtract(0));
                 Add(cmdMenu, Lang.T("Extraire ici"), null, () => _ = CmdExtract(1));
-                Add(cmdMenu, Lang.T("Extraire dans un dossier au nom de l'archive"), G(Key.W, KeyModifiers.Alt), () => _ = CmdExtract(2));
-                Add(cmdMenu, Lang.T("Tester l'archive"), G(Key.T, KeyModifiers.Alt), () => _ = CmdTest());
-                Add(cmdMenu, Lang.T("Afficher le fichier"), G(Key.V, KeyModifiers.Alt), () => _ = CmdView());
+                Add(cmdMenu, Lang.T("Extraire dans un dossier au nom de l'archive"), Gesture(Key.W, KeyModifiers.Alt), () => _ = CmdExtract(2));
+                Add(cmdMenu, Lang.T("Tester l'archive"), Gesture(Key.T, KeyModifiers.Alt), () => _ = CmdTest());
+                Add(cmdMenu, Lang.T("Afficher le fichier"), Gesture(Key.V, KeyModifiers.Alt), () => _ = CmdView());
                 // Delete is not a window shortcut, so the key still deletes text in the filter and
                 // address boxes. ListKey handles it in the lists.
-                Add(cmdMenu, Lang.T("Supprimer"), G(Key.Delete, KeyModifiers.None), () => _ = CmdDelete(), false);
+                Add(cmdMenu, Lang.T("Supprimer"), Gesture(Key.Delete, KeyModifiers.None), () => _ = CmdDelete(), false);
                 // As with Delete, F2 is left to ListKey so that it works only in the lists.
-                Add(cmdMenu, Lang.T("Renommer"), G(Key.F2, KeyModifiers.None), () => _ = CmdRename(), false);
-                Add(cmdMenu, Lang.T("Nouveau dossier"), G(Key.N, Mod | KeyModifiers.Shift), () => _ = CmdNewFolder());
+                Add(cmdMenu, Lang.T("Renommer"), Gesture(Key.F2, KeyModifiers.None), () => _ = CmdRename(), false);
+                Add(cmdMenu, Lang.T("Nouveau dossier"), Gesture(Key.N, Mod | KeyModifiers.Shift), () => _ = CmdNewFolder());
                 Sep(cmdMenu);
-                Add(cmdMenu, Lang.T("Commentaire de l'archive..."), G(Key.M, KeyModifiers.Alt), () => _ = CmdComment());
-                Add(cmdMenu, Lang.T("Informations sur l'archive"), G(Key.I, KeyModifiers.Alt), () => _ = CmdInfo());
-                Add(cmdMenu, Lang.T("Convertir l'archive..."), G(Key.Q, KeyModifiers.Alt), () => _ = CmdConvert());
-                Add(cmdMenu, Lang.T("Créer une archive auto-extractible (SFX)..."), G(Key.X, KeyModifiers.Alt), () => _ = CmdSfx());
-                Add(cmdMenu, Lang.T("Réparer l'archive"), G(Key.R, KeyModifiers.Alt), () => _ = CmdRepair());
+                Add(cmdMenu, Lang.T("Commentaire de l'archive..."), Gesture(Key.M, KeyModifiers.Alt), () => _ = CmdComment());
+                Add(cmdMenu, Lang.T("Informations sur l'archive"), Gesture(Key.I, KeyModifiers.Alt), () => _ = CmdInfo());
+                Add(cmdMenu, Lang.T("Convertir l'archive..."), Gesture(Key.Q, KeyModifiers.Alt), () => _ = CmdConvert());
+                Add(cmdMenu, Lang.T("Créer une archive auto-extractible (SFX)..."), Gesture(Key.X, KeyModifiers.Alt), () => _ = CmdSfx());
+                Add(cmdMenu, Lang.T("Réparer l'archive"), Gesture(Key.R, KeyModifiers.Alt), () => _ = CmdRepair());
 
                 var toolsMenu = Top(menuBar, Lang.T("_Outils"));
-                Add(toolsMenu, Lang.T("Rechercher des fichiers..."), G(Key.F3, KeyModifiers.None), () => new FindWindow(this).Show(this));
+                Add(toolsMenu, Lang.T("Rechercher des fichiers..."), Gesture(Key.F3, KeyModifiers.None), () => new FindWindow(this).Show(this));
                 Add(toolsMenu, Lang.T("Benchmark (test de performance)"), null, () => new BenchmarkWindow().ShowAsync(this));
                 Add(toolsMenu, Lang.T("Découper un fichier en volumes..."), null, () => _ = CmdSplitFile());
                 Add(toolsMenu, Lang.T("Joindre des volumes (.001)..."), null, () => _ = CmdJoin());
                 Sep(toolsMenu);
-                Add(toolsMenu, Lang.T("Actualiser"), G(Key.F5, KeyModifiers.None), () => _ = Reload());
+                Add(toolsMenu, Lang.T("Actualiser"), Gesture(Key.F5, KeyModifiers.None), () => _ = Reload());
 
                 var optMenu = Top(menuBar, Lang.T("O_ptions"));
                 var themeMenu = Add(optMenu, Lang.T("Thème"), null, null);
@@ -170,12 +170,12 @@ public MainWindow()
                                 Check(Add(langMenu, label, null, () => SwitchLanguage(code))).IsChecked = Lang.Choice == code;
 
                 var viewMenu = Add(optMenu, Lang.T("Affichage"), null, null);
-                miVDetails = Check(Add(viewMenu, Lang.T("Détails"), G(Key.D1, Mod), () => SetView("details")));
-                miVTiles = Check(Add(viewMenu, Lang.T("Mosaïques"), G(Key.D2, Mod), () => SetView("tiles")));
-                miVIcons = Check(Add(viewMenu, Lang.T("Grandes icônes"), G(Key.D3, Mod), () => SetView("icons")));
+                miVDetails = Check(Add(viewMenu, Lang.T("Détails"), Gesture(Key.D1, Mod), () => SetView("details")));
+                miVTiles = Check(Add(viewMenu, Lang.T("Mosaïques"), Gesture(Key.D2, Mod), () => SetView("tiles")));
+                miVIcons = Check(Add(viewMenu, Lang.T("Grandes icônes"), Gesture(Key.D3, Mod), () => SetView("icons")));
 
-                miSidebar = Check(Add(optMenu, Lang.T("Afficher la barre latérale"), G(Key.B, Mod), ToggleSidebar));
-                miHidden = Check(Add(optMenu, Lang.T("Afficher les fichiers cachés"), G(Key.H, Mod), () =>
+                miSidebar = Check(Add(optMenu, Lang.T("Afficher la barre latérale"), Gesture(Key.B, Mod), ToggleSidebar));
+                miHidden = Check(Add(optMenu, Lang.T("Afficher les fichiers cachés"), Gesture(Key.H, Mod), () =>
                 {
                                 showHidden = !showHidden;
                                 Settings.SetBool("ShowHidden", showHidden);
@@ -200,7 +200,7 @@ public MainWindow()
                 Add(helpMenu, Lang.T("Rechercher des mises à jour..."), null, () => _ = CmdUpdate());
                 Add(helpMenu, Lang.T("Site web d'ArchivePro"), null, () => Platform.OpenUrl(Updater.Site));
                 Sep(helpMenu);
-                Add(helpMenu, Lang.T("À propos d'ArchivePro"), G(Key.F1, KeyModifiers.None), () => new AboutDialog().ShowAsync(this));
+                Add(helpMenu, Lang.T("À propos d'ArchivePro"), Gesture(Key.F1, KeyModifiers.None), () => new AboutDialog().ShowAsync(this));
 
                 // ---- Barre d'outils ----
                 var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -468,12 +468,12 @@ public MainWindow()
                 root.Children.Add(body);
                 Content = root;
 
-                Shortcut(G(Key.Left, KeyModifiers.Alt), () => _ = GoHistory(true));
-                Shortcut(G(Key.Right, KeyModifiers.Alt), () => _ = GoHistory(false));
-                Shortcut(G(Key.Up, KeyModifiers.Alt), () => _ = GoUp());
-                Shortcut(G(Key.L, Mod), EditAddress);
-                Shortcut(G(Key.F4, KeyModifiers.None), EditAddress);
-                Shortcut(G(Key.F, Mod), () => { filter.Focus(); filter.SelectAll(); });
+                Shortcut(Gesture(Key.Left, KeyModifiers.Alt), () => _ = GoHistory(true));
+                Shortcut(Gesture(Key.Right, KeyModifiers.Alt), () => _ = GoHistory(false));
+                Shortcut(Gesture(Key.Up, KeyModifiers.Alt), () => _ = GoUp());
+                Shortcut(Gesture(Key.L, Mod), EditAddress);
+                Shortcut(Gesture(Key.F4, KeyModifiers.None), EditAddress);
+                Shortcut(Gesture(Key.F, Mod), () => { filter.Focus(); filter.SelectAll(); });
 
                 ApplySidebar(Settings.GetBool("Sidebar", true));
                 miHidden.IsChecked = showHidden;
@@ -599,7 +599,7 @@ private void Capture(string file)
                 bmp.Save(file);
 }
 
-private static KeyGesture G(Key k, KeyModifiers m = KeyModifiers.None) => new KeyGesture(k, m);
+private static KeyGesture Gesture(Key k, KeyModifiers m = KeyModifiers.None) => new KeyGesture(k, m);
 
 private void Shortcut(KeyGesture g, Action a)
 {
@@ -1134,7 +1134,7 @@ private string CurrentPathText()
                 {
                                 // Archive paths are shown as the archive path followed by the
                                 // inner folder with native separators.
-                                return arcShown + (inner.Length > 0 ? S + inner.TrimEnd('/').Replace('/', S) : "");
+                                return arcShown + (inner.Length > 0 ? DirSep + inner.TrimEnd('/').Replace('/', DirSep) : "");
                 }
                 return FsDir.Length > 0 ? FsDir : Platform.ComputerLabel;
 }
@@ -1143,7 +1143,7 @@ private string SelectedPathText()
 {
                 var sel = Selected();
                 if (sel.Count == 0) return CurrentPathText();
-                if (InArchive) return string.Join(Environment.NewLine, sel.Select(i => arcShown + S + i.Full.Replace('/', S)));
+                if (InArchive) return string.Join(Environment.NewLine, sel.Select(i => arcShown + DirSep + i.Full.Replace('/', DirSep)));
                 return string.Join(Environment.NewLine, sel.Select(i => i.Full));
 }
 
@@ -1167,7 +1167,7 @@ private void BuildCrumbs()
                                 // The segments after the root are built cumulatively so that each
                                 // one opens its own full path. Example: "/home/ann/doc" gives
                                 // "/home", "/home/ann" and "/home/ann/doc".
-                                foreach (var seg in dir[root.Length..].Split(S, StringSplitOptions.RemoveEmptyEntries))
+                                foreach (var seg in dir[root.Length..].Split(DirSep, StringSplitOptions.RemoveEmptyEntries))
                                 {
                                                 acc = Path.Combine(acc, seg);
                                                 // The value is copied into a fresh local so that
@@ -1300,7 +1300,7 @@ private void Record()
 
                 string title = InArchive
                                 ? Path.GetFileName(arcShown) + (arcReadOnly ? Lang.T(" (volumes, lecture seule)") : "")
-                                : FsDir.Length == 0 ? Platform.ComputerLabel : (Path.GetFileName(FsDir.TrimEnd(S)) is { Length: > 0 } n ? n : FsDir);
+                                : FsDir.Length == 0 ? Platform.ComputerLabel : (Path.GetFileName(FsDir.TrimEnd(DirSep)) is { Length: > 0 } n ? n : FsDir);
                 Title = title + " - ArchivePro";
 }
 
@@ -1637,9 +1637,9 @@ private async Task GoUp()
                 // except for a root like "/" or "C:\", which trimmed would name the drive's
                 // current folder. A null parent means the root was reached, and the computer view
                 // is shown.
-                var parent = Directory.GetParent(Path.GetPathRoot(FsDir) != FsDir ? FsDir.TrimEnd(S) : FsDir);
+                var parent = Directory.GetParent(Path.GetPathRoot(FsDir) != FsDir ? FsDir.TrimEnd(DirSep) : FsDir);
                 string child = FsDir;
-                if (parent == null) ShowFs(""); else ShowFs(parent.FullName, Path.GetFileName(child.TrimEnd(S)));
+                if (parent == null) ShowFs(""); else ShowFs(parent.FullName, Path.GetFileName(child.TrimEnd(DirSep)));
                 await Task.CompletedTask;
 }
 
@@ -1653,9 +1653,9 @@ private async Task GoAddress(string p)
 
                 // A path typed below the open archive navigates inside it. Example:
                 // "<archive>\a\b" opens folder "a/b/".
-                if (InArchive && p.StartsWith(arcShown + S, Platform.PathCmp))
+                if (InArchive && p.StartsWith(arcShown + DirSep, Platform.PathCmp))
                 {
-                                string rest = p[(arcShown.Length + 1)..].Replace(S, '/').Trim('/');
+                                string rest = p[(arcShown.Length + 1)..].Replace(DirSep, '/').Trim('/');
                                 ShowArchiveDir(rest.Length > 0 ? rest + "/" : "");
                                 return;
                 }
@@ -1806,7 +1806,7 @@ private async Task AddToArchive(List<string> files)
 {
                 // Added files go into the folder currently shown inside the archive, turned into a
                 // native relative path. An empty inner means the archive root.
-                string target = inner.Replace('/', S);
+                string target = inner.Replace('/', DirSep);
                 await ModifyArchive(Lang.T("Ajout à l'archive"), (d) => { var into = Path.Combine(d, target); foreach (string f in files) Arc.CopyInto(f, into); }, null);
 }
 
@@ -2044,7 +2044,7 @@ private async Task CmdDelete()
                                 if (!await CanModify() || !await Ui.Confirm(this, Lang.T("Supprimer {0} de l'archive ?", what))) return;
                                 // Archive paths use "/". They are converted to native separators
                                 // so they can be resolved inside the unpacked working folder d.
-                                var paths = sel.Select(i => i.Full.Replace('/', S)).ToList();
+                                var paths = sel.Select(i => i.Full.Replace('/', DirSep)).ToList();
                                 await ModifyArchive(Lang.T("Suppression"), (d) =>
                                 {
                                                 foreach (string p in paths)
@@ -2080,10 +2080,10 @@ private async Task CmdRename()
                 if (InArchive)
                 {
                                 if (!await CanModify()) return;
-                                string src = it.Full.Replace('/', S);
+                                string src = it.Full.Replace('/', DirSep);
                                 // The new name stays in the same archive folder as the old one.
                                 // Only the last segment changes.
-                                string dst = Path.Combine(inner.Replace('/', S), n);
+                                string dst = Path.Combine(inner.Replace('/', DirSep), n);
                                 bool dir = it.Dir;
                                 await ModifyArchive(Lang.T("Renommage"), (d) =>
                                 {
@@ -2112,7 +2112,7 @@ private async Task CmdNewFolder()
 
                 if (InArchive)
                 {
-                                string dst = Path.Combine(inner.Replace('/', S), n);
+                                string dst = Path.Combine(inner.Replace('/', DirSep), n);
                                 await ModifyArchive(Lang.T("Création du dossier"), (d) => Directory.CreateDirectory(Path.Combine(d, dst)), n);
                 }
                 else

@@ -20,7 +20,7 @@ public static class Fonts
 // Fenêtre de dialogue modale de base
 public class Dlg : Window
 {
-    protected readonly Grid G;
+    protected readonly Grid Body;
     protected Button? OkBtn, CancelBtn;
     int row;
     Action<bool>? resultSink;
@@ -34,8 +34,8 @@ public class Dlg : Window
         ShowInTaskbar = false;
         Icon = Skin.Icon;
         MinWidth = 320;
-        G = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(18, 16, 18, 14) };
-        Content = G;
+        Body = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(18, 16, 18, 14) };
+        Content = Body;
         Skin.Dyn(this, BackgroundProperty, "ApBg");
         // Échap ferme aussi un dialogue qui n'a pas de bouton Annuler.
         KeyDown += (_, e) => { if (e.Key == Key.Escape && CancelBtn == null) Close(false); };
@@ -44,25 +44,25 @@ public class Dlg : Window
     // Ligne standard : Libellé + contrôle en milieu et bouton facultatif en 3e colonne.
     protected void Row(string? label, Control c, Control? extra = null)
     {
-        G.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        Body.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         c.Margin = new Thickness(4);
         // Contrôle de largeur fixe : aligné à gauche plutôt qu'étiré
         if (label != null && !double.IsNaN(c.Width)) c.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
         if (label != null)
         {
             var lbl = new TextBlock { Text = label, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 4, 10, 4) };
-            Grid.SetRow(lbl, row); G.Children.Add(lbl);
-            Grid.SetRow(c, row); Grid.SetColumn(c, 1); G.Children.Add(c);
+            Grid.SetRow(lbl, row); Body.Children.Add(lbl);
+            Grid.SetRow(c, row); Grid.SetColumn(c, 1); Body.Children.Add(c);
         }
         else
         {
-            Grid.SetRow(c, row); Grid.SetColumnSpan(c, extra == null ? 3 : 2); G.Children.Add(c);
+            Grid.SetRow(c, row); Grid.SetColumnSpan(c, extra == null ? 3 : 2); Body.Children.Add(c);
         }
         if (extra != null)
         {
             extra.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             extra.Margin = new Thickness(4);
-            Grid.SetRow(extra, row); Grid.SetColumn(extra, 2); G.Children.Add(extra);
+            Grid.SetRow(extra, row); Grid.SetColumn(extra, 2); Body.Children.Add(extra);
         }
         row++;
     }
@@ -85,8 +85,8 @@ public class Dlg : Window
             CancelBtn.Click += (_, _) => Close(false);
             box.Children.Add(CancelBtn);
         }
-        G.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        Grid.SetRow(box, row); Grid.SetColumnSpan(box, 3); G.Children.Add(box); row++;
+        Body.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        Grid.SetRow(box, row); Grid.SetColumnSpan(box, 3); Body.Children.Add(box); row++;
     }
     // Validation avant fermeture par OK : une classe dérivée renvoie false pour garder le dialogue ouvert.
     protected virtual bool Validate() => true;
