@@ -844,7 +844,7 @@ private void SetView(string v)
                 view = v is "tiles" or "icons" ? v : "details";
                 grid.IsVisible = view == "details";
                 tiles.IsVisible = view != "details";
-                ((ItemsControl)tiles).ItemTemplate = TileTemplate(view == "icons");
+                tiles.ItemTemplate = TileTemplate(view == "icons");
                 miVDetails.IsChecked = view == "details";
                 miVTiles.IsChecked = view == "tiles";
                 miVIcons.IsChecked = view == "icons";
@@ -885,7 +885,7 @@ private void ToggleSidebar()
 private void FocusList()
 {
                 if (view == "details") grid.Focus();
-                else ((IInputElement)tiles).Focus();
+                else tiles.Focus();
 }
 
 // ---- Démarrage ----
@@ -1498,7 +1498,7 @@ private void Render(string select)
 {
                 string f = (filter.Text ?? "").Trim();
                 IEnumerable<Item> filtered = f.Length == 0
-                                ? (IEnumerable<Item>)currentItems
+                                ? currentItems
                                 : currentItems.Where(i => i.Up || i.Name.IndexOf(f, StringComparison.CurrentCultureIgnoreCase) >= 0);
 
                 var shown = filtered.ToList();
@@ -1584,7 +1584,7 @@ private void UpdateStatus()
 
 private List<Item> Selected()
 {
-                var sel = view == "details" ? grid.SelectedItems : (IList)tiles.SelectedItems;
+                var sel = view == "details" ? grid.SelectedItems : tiles.SelectedItems;
                 // The ".." row never counts as selected.
                 return (sel ?? new List<Item>()).Cast<Item>().Where(i => !i.Up).ToList();
 }
@@ -1638,8 +1638,7 @@ private async Task GoUp()
                 // current folder. A null parent means the root was reached, and the computer view
                 // is shown.
                 var parent = Directory.GetParent(Path.GetPathRoot(FsDir) != FsDir ? FsDir.TrimEnd(DirSep) : FsDir);
-                string child = FsDir;
-                if (parent == null) ShowFs(""); else ShowFs(parent.FullName, Path.GetFileName(child.TrimEnd(DirSep)));
+                if (parent == null) ShowFs(""); else ShowFs(parent.FullName, Path.GetFileName(FsDir.TrimEnd(DirSep)));
                 await Task.CompletedTask;
 }
 
@@ -1965,8 +1964,7 @@ private async Task CmdExtract(int mode)
                                                 bool joined = a.EndsWith(".001", StringComparison.OrdinalIgnoreCase);
                                                 if (joined) real = Path.Combine(Temp.NewDir(), Path.GetFileName(a[..^4]));
 
-                                                string aJoin = a;
-                                                bool done = await Ui.RunArc(this, Lang.T("Extraction de {0}", Path.GetFileName(a)), a, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, aJoin, real); Arc.Extract(c, real, target, null, 0, pw, ow, flat, noT); });
+                                                bool done = await Ui.RunArc(this, Lang.T("Extraction de {0}", Path.GetFileName(a)), a, (c,pw) => { if (joined && !File.Exists(real)) Arc.Join(c, a, real); Arc.Extract(c, real, target, null, 0, pw, ow, flat, noT); });
                                                 // The joined copy of a volume set is removed once
                                                 // the set is extracted.
                                                 if (joined) Temp.Delete(Path.GetDirectoryName(real));

@@ -64,7 +64,7 @@ namespace ArchivePro
 
             // Brushes are replaced rather than mutated; controls bound through Dyn pick up the new
             // instance because they watch the resource key.
-            var res = (IDictionary<object, object>)app.Resources;
+            var res = app.Resources;
             res["ApBg"] = new SolidColorBrush(Bg);
             res["ApSurface"] = new SolidColorBrush(Surface);
             res["ApSidebar"] = new SolidColorBrush(Sidebar);
